@@ -28,11 +28,11 @@ static class Tests {
     var form=(Form)Activator.CreateInstance(installer); form.Show(); Field<CheckBox>(form,"shortcut").Checked=false; Field<CheckBox>(form,"launch").Checked=launch;
     return form;
   }
-  // Clicks the form's button and runs the form's messages until done() holds, for at most 20 seconds.
-  static void Press(Form form, Func<bool> done) {
-    Field<Button>(form,"install").PerformClick();
-    for(var end=DateTime.Now.AddSeconds(20); !done(); Thread.Sleep(10)) { Assert(DateTime.Now<end,"timed out"); Application.DoEvents(); }
+  // Runs the form's messages until done() holds, for at most the given seconds.
+  static void Wait(Func<bool> done, int seconds) {
+    for(var end=DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(10)) { Assert(DateTime.Now<end,"timed out"); Application.DoEvents(); }
   }
+  static void Press(Form form, Func<bool> done) { Field<Button>(form,"install").PerformClick(); Wait(done,20); }
   static bool Installed() { return File.ReadAllBytes(Path.Combine(folder,"BlogStudio.exe")).SequenceEqual(payload); }
   static string Log() { return File.ReadAllText(Path.Combine(folder,"install.log")); }
   static int Running(string exe) {
@@ -56,15 +56,14 @@ static class Tests {
     });
     Check("install: payload, log, status, then 닫기 closes", delegate {
       var form=Show(false); Press(form,()=>Field<Button>(form,"install").Text=="닫기");
-      int start=Log().IndexOf("파일 복사 시작"), copied=Log().IndexOf("파일 복사 완료"), done=Log().IndexOf("설치 완료");
-      Assert(Installed()&&0<=start&&start<copied&&copied<done,"install.log: "+Log());
+      string log=Log(); int start=log.IndexOf("파일 복사 시작"), copied=log.IndexOf("파일 복사 완료"), done=log.IndexOf("설치 완료");
+      Assert(Installed()&&0<=start&&start<copied&&copied<done,"install.log: "+log);
       Assert(Field<Label>(form,"status").Text=="설치 완료 · 바탕화면 바로가기로 실행하세요.","status");
       Press(form,()=>form.IsDisposed);
     });
     Check("launch: the installed stand-in runs", delegate {
       var form=Show(true); Press(form,()=>Field<Label>(form,"status").Text.Contains("실행 요청을 전달했습니다"));
-      int id=0; for(var end=DateTime.Now.AddSeconds(10); id==0&&DateTime.Now<end; Thread.Sleep(100))id=Running(Path.Combine(folder,"BlogStudio.exe"));
-      Assert(id!=0,"the stand-in is not running from "+folder); Process.GetProcessById(id).Kill();
+      int id=0; Wait(()=>(id=Running(Path.Combine(folder,"BlogStudio.exe")))!=0,10); Process.GetProcessById(id).Kill();
       Assert(Log().Contains("프로그램 실행 요청 전달 완료"),"install.log: "+Log()); form.Dispose();
     });
     Check("failure: error shown, controls back, the same button retries", delegate {
